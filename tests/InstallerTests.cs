@@ -17,8 +17,8 @@ public class InstallerTests : IDisposable
     {
         Process installer = Start("--verify-package");
         string expected = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(Root, "src", "3£Windows.ps1"))));
-        Assert.Equal(expected, installer.StandardOutput.ReadToEnd().Trim());
         Assert.Equal(0, Exit(installer));
+        Assert.Equal(expected, installer.StandardOutput.ReadToEnd().Trim());
     }
 
     [Fact]
@@ -63,7 +63,11 @@ public class InstallerTests : IDisposable
 
     private static int Exit(Process process)
     {
-        Assert.True(process.WaitForExit(120000));
+        if (!process.WaitForExit(60000))
+        {
+            process.Kill(true);
+            Assert.Fail("The process did not exit.");
+        }
         return process.ExitCode;
     }
 
