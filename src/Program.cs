@@ -93,7 +93,7 @@ internal static class Program
                 Environment.SystemDirectory,
                 "WindowsPowerShell\\v1.0\\powershell.exe");
             string arguments = "-NoProfile -ExecutionPolicy RemoteSigned -File \"" + script + "\"";
-            Console.WriteLine("Installing 3£ for Windows...");
+            Console.WriteLine("Installing " + AppName + " for Windows...");
 
             ProcessStartInfo start = new ProcessStartInfo(powerShell, arguments);
             start.UseShellExecute = false;
@@ -134,7 +134,7 @@ internal static class Program
 
     private static int Fail(string message)
     {
-        MessageBox.Show(message, "3£ Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        MessageBox.Show(message, AppName + " Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
         return 1;
     }
 }
